@@ -1,0 +1,8 @@
+using System;
+
+namespace iolib
+{
+    public class BioInductorException : Exception
+    {
+    }
+}
