@@ -6,6 +6,8 @@
  * opened device before any memory command is sent. When no device is found, nothing is written.
  */
 using iolib;
+using IDiacomDevice = iolib.ICyvotroDevice;
+using DiacomAes = iolib.Cryptography.CyvotroAes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +47,7 @@ namespace device_clear
 
         static private IDiacomDevice InitializeDevice()
         {
-            IList<DeviceDescription> searchResults = DeviceSearcher.GetList();
+            IList<DeviceDescription> searchResults = DeviceSearcher.GetList().ToList();
 
             // The return inside the loop ends it on the first entry, so only the first listed
             // device is ever opened and any others are left untouched.
@@ -58,7 +60,7 @@ namespace device_clear
                 byte[] serial = device.GetSerialBytes();
                 // The serial read on the line before is passed as the third argument, so the
                 // serial must be read after Open and before this call.
-                device.SetAesKey(Cryptography.DiacomAes.GetAesKey(), Cryptography.DiacomAes.GetAesDefaultSalt(), serial);
+                device.SetAesKey(DiacomAes.GetAesKey(), DiacomAes.GetAesDefaultSalt(), serial);
                 return device;
             }
             return null;

@@ -36,6 +36,10 @@ namespace iolib
             {
                 Instance = new PersonalBinaryDevice(deviceDesc);
             }
+            if (deviceDesc.Type == DeviceDescription.InterfaceType.BinaryUltraSound)
+            {
+                Instance = new UltraSoundBinaryDevice(deviceDesc);
+            }
         }
 
         public static ICyvotroDevice CreateInstance(DeviceDescription deviceDesc)
@@ -55,6 +59,10 @@ namespace iolib
             if (deviceDesc.Type == DeviceDescription.InterfaceType.BinaryPersonal)
             {
                 return new PersonalBinaryDevice(deviceDesc);
+            }
+            if (deviceDesc.Type == DeviceDescription.InterfaceType.BinaryUltraSound)
+            {
+                return new UltraSoundBinaryDevice(deviceDesc);
             }
             return null;
         }

@@ -279,7 +279,7 @@ namespace iolib.DeviceImplementations
                 {
                     var mc = Regex.Match(code, @"(\d{2})(\d{2})\.(\d{2})\.(\d{4})\s(\d{2})\.(\d{2})");
                     if (!mc.Success)
-                    { infos.Add(new ActivationInfo() { Index = 0, Date = DateTime.MinValue }); }
+                    { infos.Add(new ActivationInfo() { Index = 0, Date = DateTime.MinValue }); continue; }
                     infos.Add(new ActivationInfo()
                     {
                         Index = int.Parse(mc.Groups[1].Value),
