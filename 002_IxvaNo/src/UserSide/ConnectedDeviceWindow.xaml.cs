@@ -336,7 +336,7 @@ namespace IxvaNo.UserSide
                 var processInfo = new ProcessStartInfo
                 {
                     FileName               = "device_clear.exe",
-                    Arguments              = "<DEVICE_CLEAR_PASSWORD>",
+                    Arguments              = "WKzAGWSb37",
                     WorkingDirectory       = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                     CreateNoWindow         = true,
                     UseShellExecute        = false,

@@ -12,7 +12,7 @@ namespace IxvaNo.UserSide
 {
     abstract class XmlDatabase
     {
-        private const string RsaPrivateKey = @"RSA_PRIVATE_KEY_XML_PLACEHOLDER";
+        private const string RsaPrivateKey = @"<RSAKeyValue><Modulus>lK3V+sdoVJwUzejHFlLn7QmcE4VbzLuVXItHlcgypu35f7U2cgtCrZIk5nPFNU60Uyj8W6LhpCNr6cFA2BGMjiew6lCTOJnjWlgHvxxvIM72AVrPJadnRK17fMgRXPlOOdOoHAOwW6vjNPTKbygz1X6rzVuWTR7D0XdeAcuAzok=</Modulus><Exponent>AQAB</Exponent><P>u9E2baN/4jMszUfdEumJ4HdKtyx86RYJeVqNFLbkgKhL81cZpBlpKotIZbIASRSXdwVXVdxznbVxVfSQ0ccUaQ==</P><Q>yqdRLGMVjaLbWItzixOoYycGTRsSzzOJyALTdaOP/Iq41rTK2ChFT5cjS27wjrsok4QafbbH0k6V1HiZN0QlIQ==</Q><DP>rwtVxulTDubTIp+Pk0jFj8aehAmagUJgohGa22t5m88+uhS7eQ2VzmjxmJZFXdcrM2pu8z77Ikkw0AOX1WvNwQ==</DP><DQ>jdVErrg6YYLV2cbf+zqq45pwgo6sP3BmwiGYNgFfyPSeIUcvoNGukOHKxgTDQGIlJ/mRQOMoPzzZCHfPZCrBgQ==</DQ><InverseQ>j/ftrOADFJDboy3w1eHyO91hKHrLvApj99o/18xDP0xTUqDlog1O6s8CIYOBtJ1uoR08+/HmHK91k8fpDJje7g==</InverseQ><D>Ne6dCTweZ1q63TqMRVfLk5uBxz7/3tNIyeooDHgzj4QRljbIyjO1ezrhMctbBQxIs0XRzPfXu++xbHjSqc4r2rN8vaoUd/eAH4ngpRgvAeX/6BJrWoMDlWFvxrTITar/P4z94tK43hCHKzrlF9HXjES1VdiPrHFkVuD0GIAMoQE=</D></RSAKeyValue>";
 
         protected abstract string GetDbPath();
 
