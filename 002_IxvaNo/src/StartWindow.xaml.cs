@@ -9,6 +9,8 @@ namespace IxvaNo
         public StartWindow()
         {
             InitializeComponent();
+            // The licence dialog may have been the first window; the app ends when this one closes.
+            Application.Current.MainWindow = this;
         }
 
         private void UserSide_Click(object sender, RoutedEventArgs e)

@@ -399,6 +399,11 @@ namespace IxvaNo.UserSide
 					if (string.Equals(registeredDevice.Serial, device.Serial, StringComparison.CurrentCultureIgnoreCase))
 					{
 						registeredDevice.CabelConnected = true;
+						// Rows from the local registry hold only the serial: the session opens the
+						// port that the scan found.
+						registeredDevice.PortName = device.PortName;
+						registeredDevice.Type = device.Type;
+						registeredDevice.FriendlyName = device.FriendlyName;
 						deviceFoundInRegisteredList = true;
 						break;
 					}
