@@ -3,6 +3,8 @@
  * pseudo-terminal. A pty answers the modem-control and serial-info ioctls with ENOTTY, which
  * SerialPort.Open treats as an error; here those calls succeed on any fd that is a terminal,
  * reporting the modem lines as set and a base clock high enough for custom baud rates.
+ * A pty carries no parity and drops PARENB; glibc's tcsetattr then answers EINVAL, so a port
+ * opened with parity could be opened once only. Such a call is retried here without parity.
  * Build: gcc -shared -fPIC -o ptyshim.so ptyshim.c -ldl
  */
 #define _GNU_SOURCE
@@ -11,6 +13,7 @@
 #include <stdarg.h>
 #include <string.h>
 #include <unistd.h>
+#include <termios.h>
 #include <sys/ioctl.h>
 #include <linux/serial.h>
 
@@ -43,4 +46,22 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     return rc;
+}
+
+int tcsetattr(int fd, int actions, const struct termios *termios)
+{
+    static int (*real_tcsetattr)(int, int, const struct termios *);
+    struct termios without_parity;
+    int rc;
+
+    if (!real_tcsetattr)
+        real_tcsetattr = (int (*)(int, int, const struct termios *))dlsym(RTLD_NEXT, "tcsetattr");
+
+    rc = real_tcsetattr(fd, actions, termios);
+    if (rc == 0 || errno != EINVAL || !(termios->c_cflag & PARENB) || !isatty(fd))
+        return rc;
+
+    without_parity = *termios;
+    without_parity.c_cflag &= ~PARENB;
+    return real_tcsetattr(fd, actions, &without_parity);
 }

@@ -22,19 +22,23 @@ public class DeviceClearTests
 
     [Theory]
     [InlineData("v11", "Cyvotro_Lite-Medical", "Device protocol: 11.0")]
+    [InlineData("v11", "Cyvotro_Lite_FREQ", "Device protocol: 11.0")]
     [InlineData("v10", "Cyvotro_SOLO_NLS", "Device protocol: 1.5")]
-    public void WithStartCodeClearsAndInitialisesTheFirstDevice(string kind, string name, string protocol)
+    public void WithStartCodeClearsAndInitialisesTheFirstDeviceEachRun(string kind, string name, string protocol)
     {
         using (var device = Peer.StandIn("/dev/ttyUSB40", kind, "OLDSERIAL1"))
         {
-            string output = Run("/dev/ttyUSB40=" + name, "WKzAGWSb37");
+            for (int run = 1; run <= 2; run++)
+            {
+                string output = Run("/dev/ttyUSB40=" + name, "WKzAGWSb37");
 
-            Assert.Contains("Device found: /dev/ttyUSB40", output);
-            Assert.Contains(protocol, output);
-            Assert.Contains("Clear memory\nInit memory\nDone", output.Replace("\r", ""));
-            Assert.True(device.Logged("memory cleaned"), device.Log);
-            Assert.True(device.Logged("serial=CSGGE23WM0 codes=6h3eu4,9o14d1,"), device.Log);
-            Assert.True(device.Logged("unblock=222s0l61t9ji"), device.Log);
+                Assert.Contains("Device found: /dev/ttyUSB40", output);
+                Assert.Contains(protocol, output);
+                Assert.Contains("Clear memory\nInit memory\nDone", output.Replace("\r", ""));
+                Assert.True(device.Logged(run, "memory cleaned"), device.Log);
+                Assert.True(device.Logged(run, "serial=CSGGE23WM0 codes=6h3eu4,9o14d1,"), device.Log);
+                Assert.True(device.Logged(run, "unblock=222s0l61t9ji"), device.Log);
+            }
             if (kind == "v11") Assert.True(device.Logged("key set from serial OLDSERIAL1"), device.Log);
         }
     }

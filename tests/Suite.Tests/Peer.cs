@@ -54,7 +54,23 @@ sealed class Peer : IDisposable
     /// <summary>Waits up to the timeout for the text to reach the peer's log.</summary>
     public bool Logged(string text, int timeout = 5000)
     {
-        for (int waited = 0; !Log.Contains(text); waited += 100)
+        return Wait(() => Log.Contains(text), timeout);
+    }
+
+    /// <summary>Waits up to the timeout for the text to reach the peer's log the given number of times, and no more.</summary>
+    public bool Logged(int times, string text, int timeout = 5000)
+    {
+        return Wait(() => Count(text) >= times, timeout) && Count(text) == times;
+    }
+
+    int Count(string text)
+    {
+        return Log.Split(new[] { text }, StringSplitOptions.None).Length - 1;
+    }
+
+    static bool Wait(Func<bool> done, int timeout)
+    {
+        for (int waited = 0; !done(); waited += 100)
         {
             if (waited >= timeout) return false;
             Thread.Sleep(100);
