@@ -8,11 +8,13 @@
 using System;
 using iolib;
 using iolib.Cryptography;
+using IDiacomDevice = iolib.ICyvotroDevice;
+using DiacomAes = iolib.Cryptography.CyvotroAes;
 using System.Linq;
 
 namespace device_clear
 {
-    class Program
+    class Program_v2
     {
         
         /// <summary>

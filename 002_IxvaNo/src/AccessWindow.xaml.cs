@@ -1,11 +1,14 @@
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 
 namespace IxvaNo
 {
     /// <summary>
     /// Asks the admin for login and password. A pair saved by HelpAdminWindow.CheckAccess in log.pwd
-    /// (login on the first line, password on the second) is filled in.
+    /// (login on the first line, password on the second, protected for the current Windows user) is
+    /// filled in.
     /// </summary>
     public partial class AccessWindow : Window
     {
@@ -18,7 +21,16 @@ namespace IxvaNo
             InitializeComponent();
             Owner = owner;
             if (!File.Exists("log.pwd")) return;
-            string[] lines = File.ReadAllText("log.pwd").Split(new[] { "\r\n" }, System.StringSplitOptions.None);
+            string[] lines;
+            try
+            {
+                lines = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes("log.pwd"), null, DataProtectionScope.CurrentUser)).Split(new[] { "\r\n" }, System.StringSplitOptions.None);
+            }
+            catch (CryptographicException)
+            {
+                // A pair saved in plain text, or by another user, is not filled in.
+                return;
+            }
             tbLogin.Text = lines[0];
             pbPassword.Password = lines.Length > 1 ? lines[1] : string.Empty;
             cbSavePassword.IsChecked = true;

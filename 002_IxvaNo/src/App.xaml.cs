@@ -16,7 +16,7 @@ namespace IxvaNo
     public partial class App : Application 
     {
         public static event EventHandler LanguageChanged;
-        private static string m_updateServer = "http://www.updates.example";
+        private static string m_updateServer = "https://www.updates.example";
         private static string m_productName = "helper";
         private static bool m_continueStartup = true;
 
@@ -92,7 +92,11 @@ namespace IxvaNo
                 Application.Current.Shutdown();
                 return;
             }
-            if (!CheckDbAccess()) return;
+            if (!CheckDbAccess())
+            {
+                Application.Current.Shutdown();
+                return;
+            }
             Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             if (!Utils.ShowLicence(false))
             {
@@ -129,13 +133,13 @@ namespace IxvaNo
         private int StartElevated()
         {
             int result = -1;
+            TcpClient client = new TcpClient();
             try
             {
                 // Get current process info
                 Process currentProcess = Process.GetCurrentProcess();
                 string dir = Path.GetDirectoryName(currentProcess.MainModule.FileName);
                 string fileName = Path.GetFileName(currentProcess.MainModule.FileName) + " elevated";
-                TcpClient client = new TcpClient();
                 client.Connect(new System.Net.IPEndPoint(IPAddress.Loopback, 7200));
                 NetworkStream stream = client.GetStream();
                 byte[] dirBytes = Encoding.UTF8.GetBytes(dir);
@@ -147,10 +151,8 @@ namespace IxvaNo
                 result = stream.ReadByte();
                 if (result == 1)
                 {
-                    byte[] errBuf = new byte[4];
-                    stream.Read(errBuf, 0, 4);
-                    byte[] errBufStr = new byte[BitConverter.ToInt32(errBuf, 0)];
-                    stream.Read(errBufStr, 0, errBufStr.Length);
+                    BinaryReader reader = new BinaryReader(stream);
+                    byte[] errBufStr = reader.ReadBytes(reader.ReadInt32());
                     MessageBox.Show(Encoding.UTF8.GetString(errBufStr));
                 }
                 client.Close();
@@ -159,6 +161,10 @@ namespace IxvaNo
             {
                 result = -2;
                 MessageBox.Show(ex.Message);
+            }
+            finally
+            {
+                client.Close();
             }
             return result;
         }
@@ -171,6 +177,7 @@ namespace IxvaNo
                 HttpWebResponse response = (HttpWebResponse)WebRequest.Create(String.Format("{0}/release/{1}/version.xml?time={2}", m_updateServer, m_productName, DateTime.Now.Millisecond)).GetResponse();
                 System.Xml.XmlDocument document = new System.Xml.XmlDocument();
                 document.Load(response.GetResponseStream());
+                response.Close();
                 Version availableVersion = new Version(document.SelectSingleNode("//CURRENT-VERSION").InnerText);
                 bool upgradeAvailable = false;
                 if (availableVersion > assemblyVersion)
@@ -179,7 +186,6 @@ namespace IxvaNo
                 }
                 if(upgradeAvailable && MessageBox.Show(Utils.Localization("Message_UpdateAvailable"), Utils.Localization("StartWindow_Title"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    m_continueStartup = false;
                     string tempPath = Path.Combine(Path.Combine(Path.GetPathRoot(Environment.GetEnvironmentVariable("SystemRoot") + "\\system32\\"), "Cyvotro corporate\\Common\\"),Path.GetRandomFileName());
                     string updatePath = Path.Combine(tempPath, "update.exe");
                     if (!Directory.Exists(tempPath)) Directory.CreateDirectory(tempPath);
@@ -189,6 +195,7 @@ namespace IxvaNo
                     {
                         FileName = updatePath
                     });
+                    m_continueStartup = false;
                 }
             }
             catch

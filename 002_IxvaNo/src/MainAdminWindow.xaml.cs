@@ -184,7 +184,7 @@ namespace IxvaNo
       }
 
       if (accessWindow.SavePassword)
-        System.IO.File.WriteAllText("log.pwd", string.Format("{0}\r\n{1}", accessWindow.Login, accessWindow.Password));
+        System.IO.File.WriteAllBytes("log.pwd", ProtectedData.Protect(Encoding.UTF8.GetBytes(string.Format("{0}\r\n{1}", accessWindow.Login, accessWindow.Password)), null, DataProtectionScope.CurrentUser));
       else
           if (System.IO.File.Exists("log.pwd"))
             System.IO.File.Delete("log.pwd");
@@ -242,6 +242,7 @@ namespace IxvaNo
             tab.HostStopped += tab_HostStopped;
             tab.MessageAvailable += tab_MessageAvailable;
 
+            AudioRecorder.OnDataAvailable -= AudioRecorder_OnDataAvailable;
             AudioRecorder.OnDataAvailable += AudioRecorder_OnDataAvailable;
 
             TabList.Add(tab);
@@ -345,6 +346,7 @@ namespace IxvaNo
                        messageBallon,
                        PopupAnimation.Slide,
                        15000);
+                MyNotifyIcon.TrayBalloonTipClicked -= MyNotifyIcon_TrayBalloonTipClicked;
                 MyNotifyIcon.TrayBalloonTipClicked += MyNotifyIcon_TrayBalloonTipClicked;
             }));
         }
@@ -362,10 +364,10 @@ namespace IxvaNo
 
         private void CloseDeviceTab_Click(object sender, RoutedEventArgs e)
         {
-            if (!(SelectedTab is DeviceAdminTabModel))
+            // A tab whose host stopped closes itself; the close button closes the selected tab.
+            DeviceAdminTabModel tab = sender as DeviceAdminTabModel ?? SelectedTab as DeviceAdminTabModel;
+            if (tab == null)
                 return;
-
-            DeviceAdminTabModel tab = (DeviceAdminTabModel)SelectedTab;
 
             foreach (FileTransferWindow ftw in m_FileTransferWindowList.ToList())
             {

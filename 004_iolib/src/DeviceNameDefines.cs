@@ -19,6 +19,7 @@ namespace iolib
             CyvotroSoloFreq,
             Meditronic,
             Plazmatronic,
+            UltraSound,
             CyvotroPersonal
         };
     }

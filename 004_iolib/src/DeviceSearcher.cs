@@ -37,7 +37,7 @@ namespace iolib
 
                         foreach (string port in ports)
                         {
-                            if (caption.Contains(port) && DeviceNameDefines.ValidDeviceNames.Contains(name, new FriendlyNameComparer()))
+                            if (caption.Contains("(" + port + ")") && DeviceNameDefines.ValidDeviceNames.Contains(name, new FriendlyNameComparer()))
                             {
                                 DeviceCount++;
                             }
@@ -64,7 +64,7 @@ namespace iolib
 
                     foreach (string port in ports)
                     {
-                        if (caption.Contains(port) && DeviceNameDefines.ValidDeviceNames.Contains(name, new FriendlyNameComparer()))
+                        if (caption.Contains("(" + port + ")") && DeviceNameDefines.ValidDeviceNames.Contains(name, new FriendlyNameComparer()))
                         {
                             result.Add(new DeviceDescription
                             {

@@ -21,17 +21,19 @@ public class DeviceTests
         using (Peer.StandIn("/dev/ttyUSB43", "plazma", "PLAZ000001"))
         using (Peer.StandIn("/dev/ttyUSB44", "v10", "SOLO000001"))
         using (Peer.Script("/dev/ttyUSB45", "cat >/dev/null"))
+        using (Peer.Script("/dev/ttyUSB4", "cat >/dev/null"))
         {
+            // ttyUSB4 is a prefix of ttyUSB42..45: each device is listed once, on its own port.
             Environment.SetEnvironmentVariable("SERIAL_PORT_NAMES",
-                "/dev/ttyUSB42=Cyvotro_Lite_FREQ;/dev/ttyUSB43=Cyvotro_Plazmotronic;/dev/ttyUSB44=Cyvotro_SOLO_NLS;/dev/ttyUSB45=Modem");
+                "/dev/ttyUSB42=Cyvotro_Lite_FREQ;/dev/ttyUSB43=Cyvotro_Plazmotronic;/dev/ttyUSB44=Cyvotro_SOLO_NLS;/dev/ttyUSB45=Modem;/dev/ttyUSB4=Cyvotro_Ultrasound");
             try
             {
                 var list = DeviceSearcher.GetList().OrderBy(d => d.PortName).ToList();
 
-                Assert.Equal(new[] { "/dev/ttyUSB42", "/dev/ttyUSB43", "/dev/ttyUSB44" }, list.Select(d => d.PortName));
-                Assert.Equal(new[] { Type.BinaryFreq, Type.BinaryPlazma, Type.Text }, list.Select(d => d.Type).ToArray());
-                Assert.Equal("Cyvotro_Lite_FREQ (/dev/ttyUSB42)", list[0].FriendlyName);
-                Assert.Equal(3, DeviceSearcher.AvailableDeviceCount);
+                Assert.Equal(new[] { "/dev/ttyUSB4", "/dev/ttyUSB42", "/dev/ttyUSB43", "/dev/ttyUSB44" }, list.Select(d => d.PortName));
+                Assert.Equal(new[] { Type.BinaryUltraSound, Type.BinaryFreq, Type.BinaryPlazma, Type.Text }, list.Select(d => d.Type).ToArray());
+                Assert.Equal("Cyvotro_Lite_FREQ (/dev/ttyUSB42)", list[1].FriendlyName);
+                Assert.Equal(4, DeviceSearcher.AvailableDeviceCount);
             }
             finally
             {
@@ -48,6 +50,10 @@ public class DeviceTests
             ICyvotroDevice device = Open(peer, Type.BinaryFreq, "Cyvotro_Lite-Medical (/tmp/ttyV11)");
             Assert.Equal("LITE000001", device.GetSerial());
             Assert.Equal(Packet.ERR_OK, device.SetAesKey(CyvotroAes.GetAesKey(), CyvotroAes.GetAesDefaultSalt(), device.GetSerialBytes()));
+            // The status worker polls the same port while the cycle below runs.
+            device.GetType().GetMethod("ShowBioInductorForm").Invoke(device, null);
+            for (DateTime start = DateTime.Now; DateTime.Now - start < TimeSpan.FromSeconds(2);)
+                Assert.Equal("LITE000001", device.GetSerial());
             Assert.Equal(new Version(11, 0), device.GetProtocolVersion());
             Assert.Equal("v11 1.0", device.GetVersion());
             Assert.True(device.MemoryClean());

@@ -110,8 +110,9 @@ namespace IxvaNo.Classes
                     var child = VisualTreeHelper.GetChild(reference, i);
                     if (child.GetType() != childType)
                     {
-                        foundChild = FindChild(child, childName, childType, list);
-                        if (foundChild != null) list.Add(foundChild as ListView);
+                        // The match deeper down was added to the list where it was found.
+                        DependencyObject found = FindChild(child, childName, childType, list);
+                        if (found != null) foundChild = found;
                     }
                     else if (!string.IsNullOrEmpty(childName))
                     {

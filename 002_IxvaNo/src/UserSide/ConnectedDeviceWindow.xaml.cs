@@ -429,6 +429,7 @@ namespace IxvaNo.UserSide
                 messageBallon.Caption.Text = Utils.Localization("Shared_Admin");
                 messageBallon.Text.Text = message.Message;
                 this.MyNotifyIcon.ShowCustomBalloon(messageBallon, System.Windows.Controls.Primitives.PopupAnimation.Slide, 15*1000);
+                MyNotifyIcon.TrayBalloonTipClicked -= MyNotifyIcon_TrayBalloonTipClicked;
                 MyNotifyIcon.TrayBalloonTipClicked += MyNotifyIcon_TrayBalloonTipClicked;
             });
         }

@@ -74,6 +74,9 @@ namespace IxvaNo.UserSide
 			// list is loaded only after pruning, and the worker starts last because it reads
 			// DeviceList.
 			CheckUserRegistration();
+			// A cancelled registration closed the window: nothing else is set up.
+			if (this.UserId == Guid.Empty)
+				return;
 			SynchronizeDeviceList();
 			LoadRegisteredDeviceList();
 			InitDeviceCheckThread();
@@ -138,9 +141,9 @@ namespace IxvaNo.UserSide
 			}
 			foreach (DeviceDecriptionExtended localDevice in localDeviceList)
 			{
-				// List.Contains compares ordinally and is case-sensitive, so a local "Abc" is
-				// removed when the server holds only "abc".
-				if (serverDeviceList.Contains(localDevice.Serial))
+				// Serials are compared without regard to case: the server stores them lowercased,
+				// so a local "Abc" stays when the server holds "abc".
+				if (serverDeviceList.Contains(localDevice.Serial, StringComparer.OrdinalIgnoreCase))
 					continue;
 
 				new DeviceListXdb().RemoveDevice(localDevice.Serial);
@@ -219,6 +222,8 @@ namespace IxvaNo.UserSide
 			// also null and the check below returns at once.
 			if (WorkerActiveState != null)
 				WorkerActiveState.Reset();
+			// The scan loop ends with the window.
+			DeviceCheckWorker?.CancelAsync();
 
 			CheckNotRegisteredDevices();
 		}
@@ -345,12 +350,19 @@ namespace IxvaNo.UserSide
                                 }
 								// читаем серийник
                                 var dev = Device.CreateInstance(device);
-                                // Reading a serial needs the port open. Any exception here goes to
-                                // the catch and ends the whole cycle, so no row is updated that
-                                // round.
+                                // Reading a serial needs the port open. Any exception here closes the
+                                // port, goes to the catch and ends the whole cycle, so no row is
+                                // updated that round.
                                 dev.Open();
-                                string serial = dev.GetSerial();
-                                dev.Close();
+                                string serial;
+                                try
+                                {
+                                    serial = dev.GetSerial();
+                                }
+                                finally
+                                {
+                                    dev.Close();
+                                }
 								// добавляем во временный список
                                 temp.Add(new DeviceDecriptionExtended
                                 {

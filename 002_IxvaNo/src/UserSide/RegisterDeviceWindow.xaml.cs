@@ -161,11 +161,19 @@ namespace IxvaNo.UserSide
                 return;
             }
             var request = WebRequest.Create(string.Format("http://registration.example/Helper/EmailVerificationCode?email={0}", Uri.EscapeDataString(tbEmail.Text)));
-            using (var response = request.GetResponse())
-            using (var stream = response.GetResponseStream())
-            using (var reader = new StreamReader(stream))
+            try
             {
-                EmailVerificationCode = reader.ReadToEnd();
+                using (var response = request.GetResponse())
+                using (var stream = response.GetResponseStream())
+                using (var reader = new StreamReader(stream))
+                {
+                    EmailVerificationCode = reader.ReadToEnd();
+                }
+            }
+            catch (WebException)
+            {
+                MessageBox.Show(Utils.Localization("Message_NetworkConfigFailed"), Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
             MessageBox.Show(Utils.Localization("Message_VerificationCodeSended"), Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }

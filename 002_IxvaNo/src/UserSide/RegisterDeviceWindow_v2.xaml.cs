@@ -134,11 +134,19 @@ namespace IxvaNo.UserSide
                 return;
             }
             var request = WebRequest.Create(string.Format("http://registration2.example/Helper/EmailVerificationCode?email={0}", Uri.EscapeDataString(tbEmail.Text)));
-            using (var response = request.GetResponse())
-            using (var stream = response.GetResponseStream())
-            using (var reader = new StreamReader(stream))
+            try
             {
-                EmailVerificationCode = reader.ReadToEnd();
+                using (var response = request.GetResponse())
+                using (var stream = response.GetResponseStream())
+                using (var reader = new StreamReader(stream))
+                {
+                    EmailVerificationCode = reader.ReadToEnd();
+                }
+            }
+            catch (WebException)
+            {
+                MessageBox.Show(Utils.Localization("Message_NetworkConfigFailed"), Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
             MessageBox.Show(Utils.Localization("Message_VerificationCodeSended") + "\r\n" + tbEmail.Text, Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }

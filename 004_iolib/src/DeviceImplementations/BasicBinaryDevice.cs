@@ -102,8 +102,12 @@ namespace iolib.DeviceImplementations
 
         public Packet ProcessCommand(byte cmd, byte[] data, bool isEncripted = false)
         {
-            SendCommand(cmd, data, isEncripted);
-            return ReadCommand();
+            // The status worker shares the port: a command and its reply are not split by another.
+            lock (ReadLock)
+            {
+                SendCommand(cmd, data, isEncripted);
+                return ReadCommand();
+            }
         }
 
         public virtual DeviceStatus GetStatus()

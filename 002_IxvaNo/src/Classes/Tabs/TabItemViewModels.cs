@@ -365,7 +365,7 @@ namespace IxvaNo.Classes.Tabs
         private void RdpClient_HostStopped(object sender, EventArgs e)
         {
             if (HostStopped != null)
-                HostStopped(sender, e);
+                HostStopped(this, e);
         }
 
         private void RdpClient_MessageAvailable(object sender, EventArgs e)
@@ -465,7 +465,7 @@ namespace IxvaNo.Classes.Tabs
 
         public void SendTextMessage(Guid authorId)
         {
-            if (TextMessage.Length <= 0) return;
+            if (string.IsNullOrEmpty(TextMessage)) return;
             ChatMessageModel model = new ChatMessageModel(RdpClient.SendTextMessage(authorId, TextMessage));
             model.DisplayName = model.AuthorId != Guid.Empty
                 ? Utils.Localization("Shared_You")
@@ -606,7 +606,7 @@ namespace IxvaNo.Classes.Tabs
 
         public void SendTextMessage(Guid authorId)
         {
-            if (TextMessage.Length <= 0) return;
+            if (string.IsNullOrEmpty(TextMessage)) return;
             ChatMessageModel model = new ChatMessageModel(TextClient.SendTextMessage(authorId, TextMessage));
             model.DisplayName = model.AuthorId != Guid.Empty
                 ? Utils.Localization("Shared_You")
