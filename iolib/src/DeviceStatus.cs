@@ -9,7 +9,7 @@ namespace iolib
         public bool IsActive { get; set; }
         public bool IsBlocked { get; set; }
         public bool IsFreqConnected { get; set; }
-        public bool IsFreqShortСircuit { get; set; }
+        public bool IsFreqShortCircuit { get; set; }
         public bool IsPhonesActive { get; set; }
         public bool IsRadioModule { get; set; }
         public bool IsTestMode { get; set; }
@@ -28,7 +28,7 @@ namespace iolib
             IsActive = (data[0] & 1) > 0;
             IsBlocked = (data[0] & 2) > 0;
             IsFreqConnected = (data[0] & 4) > 0;
-            IsFreqShortСircuit = (data[0] & 8) > 0;
+            IsFreqShortCircuit = (data[0] & 8) > 0;
             IsPhonesActive = (data[0] & 16) > 0;
             IsRadioModule = (data[0] & 32) > 0;
             IsTestMode = (data[0] & 64) > 0;

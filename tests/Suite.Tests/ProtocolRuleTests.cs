@@ -58,7 +58,7 @@ public class ProtocolRuleTests
     {
         var status = new DeviceStatus(new byte[] { 0x85, 0x0A });
         Assert.Equal(new[] { true, false, true, false, false, false, false, true },
-            new[] { status.IsActive, status.IsBlocked, status.IsFreqConnected, status.IsFreqShortСircuit, status.IsPhonesActive, status.IsRadioModule, status.IsTestMode, status.IsUnlimitedMode });
+            new[] { status.IsActive, status.IsBlocked, status.IsFreqConnected, status.IsFreqShortCircuit, status.IsPhonesActive, status.IsRadioModule, status.IsTestMode, status.IsUnlimitedMode });
         Assert.Equal(new[] { false, true, false, true },
             new[] { status.IsRealTimePulseMode, status.IsPhonesConnected, status.IsFreqRuning, status.IsReprinterConnected });
     }

@@ -215,7 +215,6 @@ namespace IxvaNo.UserSide
 
         private void RdpHost_DesktopToggle(object sender, EventArgs e)
         {
-            _	= (DeviceEventArgs)e;
         }
 
         private void RdpHost_DeviceActivateCommand(object sender, EventArgs e)
